@@ -52,11 +52,11 @@ public static class NeedleBlade {
         // Inactive children are included, and ties keep the first mesh found because only a
         // strictly larger bounds diagonal replaces it.
         foreach (MeshFilter filter in needle.GetComponentsInChildren<MeshFilter>(true)) {
-            MeshRenderer renderer = filter.GetComponent<MeshRenderer>();
-            if (!filter.sharedMesh || !renderer) continue;
+            MeshRenderer candidate = filter.GetComponent<MeshRenderer>();
+            if (!filter.sharedMesh || !candidate) continue;
             if (meshFilter == null || filter.sharedMesh.bounds.size.sqrMagnitude > meshFilter.sharedMesh.bounds.size.sqrMagnitude) {
                 meshFilter = filter;
-                meshRenderer = renderer;
+                meshRenderer = candidate;
             }
         }
         if (!meshFilter) {

@@ -506,7 +506,7 @@ namespace AlternatingRapier
                 }
                 else
                 {
-                    wheel = finisherStyle == ThirdSlashStyle.DiagonalSlash
+                    wheel = finisherStyle == ThirdSlashStyle.FrontDiagonal
                         ? DiagonalSlashMotion.Third(phase, hit, upperY, Motion(extension))
                         : WheelMotion.Third(phase, hit, upperY, Motion(extension));
                 }
