@@ -131,7 +131,7 @@ namespace UnityEngine
         {
             result.AddRange(go.Components.Where(c => !c.destroyed).OfType<T>());
             foreach (Transform child in go.transformValue)
-                if (includeInactive || child.gameObject.activeInHierarchy) Collect(child.gameObject, includeInactive, result);
+                if (includeInactive || child.gameObject.activeSelf) Collect(child.gameObject, includeInactive, result);
         }
 
         public T GetComponentInParent<T>()
