@@ -44,6 +44,28 @@ internal static class Host
 
     internal static void Run(float seconds) => EngineLoop.Run(seconds, 0.02f);
 
+    /// <summary>Runs the action and returns what the game and the plug-in printed meanwhile.</summary>
+    internal static string Capture(System.Action action)
+    {
+        var previous = System.Console.Out;
+        var text = new StringWriter();
+        System.Console.SetOut(text);
+        try { action(); }
+        finally { System.Console.SetOut(previous); }
+        return text.ToString();
+    }
+
+    /// <summary>Sets a plug-in setting for the action, then puts the old value back.</summary>
+    internal static void With<T>(BepInEx.Configuration.ConfigEntry<T> setting, T value, System.Action action)
+    {
+        T old = setting.Value;
+        setting.Value = value;
+        try { action(); }
+        finally { setting.Value = old; }
+    }
+
+    internal static T Field<T>(object target, string name) => (T)HarmonyLib.AccessTools.Field(target.GetType(), name).GetValue(target);
+
     internal static Transform Bone(Component owner, string name) =>
         owner.GetComponentsInChildren<Transform>(true).First(t => t.name == name);
 }
