@@ -35,7 +35,7 @@ internal static class Host
     internal static Player Spawn(string item)
     {
         Start();
-        foreach (Player old in Object.FindObjectsByType<Player>(FindObjectsSortMode.None)) Object.DestroyImmediate(old.gameObject);
+        foreach (Character old in Object.FindObjectsByType<Character>(FindObjectsSortMode.None)) Object.DestroyImmediate(old.gameObject);
         Player player = MainMenu.SpawnPlayer(Vector3.zero);
         if (item != null) player.EquipItem(ObjectDB.instance.GetItemPrefab(item).GetComponent<ItemDrop>().m_itemData);
         EngineLoop.Frame(0.02f);
@@ -63,6 +63,13 @@ internal static class Host
         try { action(); }
         finally { setting.Value = old; }
     }
+
+    /// <summary>A hit on the character from the front that pushes it back when it is not blocked.</summary>
+    internal static void HitFromFront(Character target) => target.Damage(new HitData
+    {
+        m_damage = new HitData.DamageTypes { m_slash = 5f }, m_dir = -target.transform.forward,
+        m_point = target.transform.position + Vector3.up, m_pushForce = 40f
+    });
 
     internal static T Field<T>(object target, string name) => (T)HarmonyLib.AccessTools.Field(target.GetType(), name).GetValue(target);
 
