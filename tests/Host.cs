@@ -36,6 +36,8 @@ internal static class Host
     {
         Start();
         foreach (Character old in Object.FindObjectsByType<Character>(FindObjectsSortMode.None)) Object.DestroyImmediate(old.gameObject);
+        foreach (ItemDrop dropped in Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None))
+            if (dropped && !dropped.transform.parent) Object.DestroyImmediate(dropped.gameObject);
         Player player = MainMenu.SpawnPlayer(Vector3.zero);
         if (item != null) player.EquipItem(ObjectDB.instance.GetItemPrefab(item).GetComponent<ItemDrop>().m_itemData);
         EngineLoop.Frame(0.02f);

@@ -12,6 +12,7 @@ public class PluginStartTests
     [Fact]
     public void LoaderBindsSettingsMigratesParryWindowOnceAndPatches()
     {
+        string world = Plugin.Instance ? Directory.GetCurrentDirectory() : null;
         if (Plugin.Instance) Object.DestroyImmediate(Plugin.Instance);
         string folder = Directory.CreateTempSubdirectory("rapier-config").FullName;
         Directory.SetCurrentDirectory(folder);
@@ -39,5 +40,10 @@ public class PluginStartTests
         Chainloader.Start(typeof(Jotunn.Main).Assembly, typeof(Plugin).Assembly);
         Assert.Equal(2f, Plugin.HeavyParryWindow.Value);
         Plugin.HeavyParryWindow.Value = 4f;
+        if (world == null) return;
+        // The other tests' world goes on with its own config folder.
+        Object.DestroyImmediate(Plugin.Instance);
+        Directory.SetCurrentDirectory(world);
+        Chainloader.Start(typeof(Jotunn.Main).Assembly, typeof(Plugin).Assembly);
     }
 }
