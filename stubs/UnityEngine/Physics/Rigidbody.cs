@@ -1,5 +1,5 @@
 // Unity engine stand-in: Rigidbody. No forces, gravity or collision response are simulated: each physics step moves a
-// non-kinematic body by its velocity (and turns it by its angularVelocity); useGravity, mass and the rest are stored.
+// non-kinematic body by its velocity; useGravity, mass and the rest are stored.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -9,7 +9,6 @@ namespace UnityEngine
     public class Rigidbody : Component
     {
         public Vector3 velocity { get; set; }
-        public Vector3 angularVelocity { get; set; }  // radians per second
         public bool isKinematic { get; set; }
         public bool useGravity { get; set; } = true;
         public bool detectCollisions { get; set; } = true;
@@ -24,8 +23,6 @@ namespace UnityEngine
         {
             if (isKinematic) return;
             transform.position += velocity * dt;
-            float speed = angularVelocity.magnitude;
-            if (speed > 0f) transform.rotation = Quaternion.AngleAxis(speed * dt * Mathf.Rad2Deg, angularVelocity / speed) * transform.rotation;
         }
 
         // Sweeps this body's enabled solid colliders along direction against every other enabled collider on an

@@ -27,17 +27,6 @@ namespace UnityEngine
 
         public static Shader Find(string name) => Shaders.TryGetValue(name, out Shader shader) && shader ? shader : null;
 
-        /// <summary>Stand-in only: declares (or redeclares) a shader with the given properties, as a shader asset would.
-        /// Colours default to white, numbers to 0, textures to none.</summary>
-        public static Shader Declare(string name, params (string name, ShaderPropertyType type)[] properties) =>
-            Declare(name, properties.Select(p => (p.name, p.type, p.type switch
-            {
-                ShaderPropertyType.Color => (object)Color.white,
-                ShaderPropertyType.Vector => Vector4.zero,
-                ShaderPropertyType.Texture => null,
-                _ => 0f,
-            })).ToArray());
-
         private static Shader Declare(string name, params (string, ShaderPropertyType, object)[] properties)
         {
             var shader = new Shader { name = name };
@@ -53,9 +42,6 @@ namespace UnityEngine
         public static void SetGlobalColor(string name, Color value) => Globals[name] = value;
         public static void SetGlobalVector(string name, Vector4 value) => Globals[name] = value;
         public static void SetGlobalFloat(string name, float value) => Globals[name] = value;
-        public static Color GetGlobalColor(string name) => Globals.TryGetValue(name, out object v) && v is Color c ? c : default;
-        public static Vector4 GetGlobalVector(string name) => Globals.TryGetValue(name, out object v) && v is Vector4 c ? c : default;
-        public static float GetGlobalFloat(string name) => Globals.TryGetValue(name, out object v) && v is float c ? c : 0f;
     }
 
     public class Material : Object
@@ -78,7 +64,6 @@ namespace UnityEngine
 
         public Shader shader { get => shaderValue; set => shaderValue = value; }
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
 
         public bool HasProperty(string name) => shaderValue && shaderValue.FindProperty(name) >= 0;
 
@@ -93,7 +78,6 @@ namespace UnityEngine
 
         public void EnableKeyword(string keyword) { if (!keywords.Contains(keyword)) keywords.Add(keyword); }
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
         public string[] shaderKeywords { get => keywords.ToArray(); set => keywords = new List<string>((value ?? Array.Empty<string>()).Distinct()); }
 
         private object Default(string name)

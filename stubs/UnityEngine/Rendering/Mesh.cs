@@ -52,7 +52,6 @@ namespace UnityEngine
             }
         }
         public Vector3[] normals { get => Read(normalArray, "normals"); set => SetChannel(ref normalArray, value, "normals"); }
-        public Vector4[] tangents { get => Read(tangentArray, "tangents"); set => SetChannel(ref tangentArray, value, "tangents"); }
         public Vector2[] uv { get => Read(uvChannels[0], "uv"); set => SetChannel(ref uvChannels[0], value, "uv"); }
         public BoneWeight[] boneWeights { get => Read(boneWeightArray, "boneWeights"); set => SetChannel(ref boneWeightArray, value, "boneWeights"); }
         public Matrix4x4[] bindposes { get => Copy(bindposeArray); set => bindposeArray = Copy(value); }
@@ -91,7 +90,6 @@ namespace UnityEngine
         }
 
         public void MarkDynamic() => dynamic = true;
-        public void UploadMeshData(bool markNoLongerReadable) { if (markNoLongerReadable) readable = false; }
 
         public void RecalculateBounds()
         {

@@ -100,13 +100,6 @@ namespace UnityEngine
             Advance(t);
         }
 
-        public void Clear(bool withChildren = true)
-        {
-            if (withChildren)
-                foreach (ParticleSystem child in GetComponentsInChildren<ParticleSystem>(true)) child.particles.Clear();
-            particles.Clear();
-        }
-
         private void Advance(float t)
         {
             if (t <= 0f) return;

@@ -27,20 +27,6 @@ namespace UnityEngine
             set => materials = value == null ? Array.Empty<Material>() : (Material[])value.Clone();
         }
 
-        // The first use makes a copy of the shared material that belongs to this renderer, as Unity does.
-        public Material material
-        {
-            get
-            {
-                Material shared = sharedMaterial;
-                if (!shared || shared.instanceOwner == this) return shared;
-                var instance = new Material(shared) { name = shared.name + " (Instance)", instanceOwner = this };
-                sharedMaterial = instance;
-                return instance;
-            }
-            set => sharedMaterial = value;
-        }
-
         // Visible when drawn and some enabled camera that renders its layer has it within its near and far planes.
         public bool isVisible => enabled && gameObject.activeInHierarchy && Camera.Sees(bounds, gameObject.layer);
 

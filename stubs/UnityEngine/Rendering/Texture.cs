@@ -48,7 +48,6 @@ namespace UnityEngine
         internal TextureFormat format;
         internal bool mipChain, linear, readable = true;
 
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
         {
@@ -71,18 +70,12 @@ namespace UnityEngine
             CheckReadable();
             pixels[Wrap(y, height, wrapMode) * width + Wrap(x, width, wrapMode)] = Store(color, format);
         }
-        public Color GetPixel(int x, int y)
-        {
-            CheckReadable();
-            return pixels[Wrap(y, height, wrapMode) * width + Wrap(x, width, wrapMode)];
-        }
         public void SetPixels(Color[] colors)
         {
             CheckReadable();
             if (colors == null || colors.Length < pixels.Length) throw new ArgumentException("Array size must be at least width*height");
             for (int i = 0; i < pixels.Length; i++) pixels[i] = Store(colors[i], format);
         }
-        public Color[] GetPixels() { CheckReadable(); return (Color[])pixels.Clone(); }
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { if (makeNoLongerReadable) readable = false; }
 
         // Copies a rectangle of RenderTexture.active (both bottom-left origin) to (destX, destY) in this texture.
@@ -153,7 +146,6 @@ namespace UnityEngine
             if (colors == null || colors.Length < target.Length) throw new ArgumentException("Array size must be at least width*height");
             for (int i = 0; i < target.Length; i++) target[i] = Store(colors[i], format);
         }
-        public Color[] GetPixels(CubemapFace face) => (Color[])faces[(int)face].Clone();
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { if (makeNoLongerReadable) readable = false; }
         internal override void OnCloned(Object original) => faces = Array.ConvertAll(faces, f => (Color[])f.Clone());
     }
