@@ -19,5 +19,4 @@ public class ZNetView : MonoBehaviour
 
     public bool IsValid() => m_zdo != null;
     public bool IsOwner() => IsValid() && m_zdo.Owner;
-    public ZDO GetZDO() => m_zdo;
 }

@@ -48,7 +48,6 @@ namespace UnityEngine
         public Transform GetBoneTransform(HumanBodyBones humanBoneId) => null;
 
         public void SetTrigger(string name) { if (!triggers.Contains(name)) triggers.Add(name); }
-        public void ResetTrigger(string name) => triggers.Remove(name);
 
         public void Rebind()
         {
@@ -206,7 +205,6 @@ namespace UnityEngine
         public float speed => stateSpeed;
         public float speedMultiplier => multiplier;
         public bool IsTag(string tag) => fullPath != 0 && Animator.Hash(tag) == this.tag;
-        public bool IsName(string name) { int hash = Animator.Hash(name); return fullPath != 0 && (hash == fullPath || hash == shortName); }
     }
 
     public struct AnimatorClipInfo

@@ -23,7 +23,6 @@ namespace UnityEngine
 
     public static class Application
     {
-        public static bool isPlaying => true;
         public static bool quitting { get; private set; }
         public static void Quit() => quitting = true;
     }

@@ -17,8 +17,6 @@ namespace UnityEngine
 
         public Vector3 position { get => transform.position; set => transform.position = value; }
         // Moves the body at once (there is no interpolation to the next step here).
-        public void MovePosition(Vector3 position) => transform.position = position;
-
         internal void Step(float dt)
         {
             if (isKinematic) return;
