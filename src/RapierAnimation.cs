@@ -622,8 +622,9 @@ namespace AlternatingRapier
             lastStateHash = state.fullPathHash;
             lastPhase = Mathf.Clamp01(state.normalizedTime);
             VisEquipment equipment = character.GetVisEquipment();
-            // The free left arm is posed only when nothing is held in the left hand.
-            if (leftUpper && leftLower && leftHand && equipment != null && !HasLeftItem(character))
+            // The free left arm is posed only when nothing is held in the left hand, by the same rule
+            // as the guard: neither the left item field nor the visible left item hash is set.
+            if (leftUpper && leftLower && leftHand && equipment != null && !HasLeftItem(character) && !(VisualLeftItem?.GetValue(equipment) is int leftHash && leftHash != 0))
             {
                 Vector3 localShield = owner.TransformPoint(new Vector3(-0.30f, upperY - 0.25f, -0.04f));
                 Vector3 localHip = owner.TransformPoint(new Vector3(-0.75f, upperY - 0.45f, -0.2f));

@@ -10,9 +10,10 @@ namespace AlternatingRapier.Tests;
 public class AnimationTests
 {
     /// <summary>Clicks the primary attack the given number of times, 0.6 s apart, and records a probe every frame.</summary>
-    private static List<Vector3> Combo(string item, int attacks, Func<Player, Vector3> probe, List<int> sides = null)
+    private static List<Vector3> Combo(string item, int attacks, Func<Player, Vector3> probe, List<int> sides = null, Action<Player> setup = null)
     {
         Player player = Host.Spawn(item);
+        setup?.Invoke(player);
         var samples = new List<Vector3>();
         for (int attack = 0; attack < attacks; attack++)
         {
@@ -67,6 +68,17 @@ public class AnimationTests
         HarmonyLib.AccessTools.Field(typeof(VisEquipment), "m_currentRightItemHash").SetValue(visuals, "SwordIron".GetStableHashCode());
         Assert.False(Plugin.Equipped(player));
         Assert.False(Plugin.Equipped(null));
+    }
+
+    [Fact]
+    public void AVisibleLeftHandItemKeepsTheLeftArmNativeDuringTheCombo()
+    {
+        // The left hand relative to the upper arm's parent, so only the arm's own joints move it.
+        Func<Player, Vector3> leftArm = p => Host.Bone(p, "LeftArm").parent.InverseTransformPoint(Host.Bone(p, "LeftHand").position);
+        Action<Player> shield = p => HarmonyLib.AccessTools.Field(typeof(VisEquipment), "m_currentLeftItemHash").SetValue(p.GetVisEquipment(), "ShieldWood".GetStableHashCode());
+        var iron = Combo("SwordIron", 3, leftArm);
+        Assert.True(Apart(Combo("Rapier_Silver", 3, leftArm), iron, 0, 90) > 0.05f);
+        Assert.True(Apart(Combo("Rapier_Silver", 3, leftArm, setup: shield), iron, 0, 90) < 0.001f);
     }
 
     [Fact]
