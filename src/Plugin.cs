@@ -126,7 +126,7 @@ namespace AlternatingRapier
                     // The cloned item shares its SharedData with SwordIron, so it is
                     // shallow-copied before any field is set; otherwise every edit below would
                     // also change the vanilla iron sword.
-                    component.m_itemData.m_shared = (ItemDrop.ItemData.SharedData)typeof(object).GetMethod("MemberwiseClone", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(component.m_itemData.m_shared, null);
+                    component.m_itemData.m_shared = (ItemDrop.ItemData.SharedData)typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(component.m_itemData.m_shared, null);
                     ItemDrop.ItemData.SharedData shared = component.m_itemData.m_shared;
                     ItemDrop.ItemData.SharedData balance = null;
                     if (!string.IsNullOrEmpty(rapier.BalancePrefab))
@@ -256,20 +256,20 @@ namespace AlternatingRapier
                 // PrimaryTrigger stays empty until registration has copied it from the base
                 // attack, so no animation starts before the rapiers exist.
                 if (!Animate.Value || string.IsNullOrEmpty(PrimaryTrigger)) return;
-                int hand;
+                int chainLevel;
                 // The trigger name is the base attack animation plus the chain index, so suffixes
                 // 0, 1 and 2 map to the first thrust, second thrust and third slash; any other
                 // trigger is ignored.
-                if (__1 == PrimaryTrigger + "0") hand = 0;
-                else if (__1 == PrimaryTrigger + "1") hand = 1;
-                else if (__1 == PrimaryTrigger + "2") hand = 2;
+                if (__1 == PrimaryTrigger + "0") chainLevel = 0;
+                else if (__1 == PrimaryTrigger + "1") chainLevel = 1;
+                else if (__1 == PrimaryTrigger + "2") chainLevel = 2;
                 else return;
                 Humanoid character = __instance.GetComponentInParent<Humanoid>();
                 if (!Equipped(character)) return;
                 // The animation component is added lazily on the first rapier attack and reused
                 // afterwards.
-                RapierAnimation state = character.GetComponent<RapierAnimation>() ?? character.gameObject.AddComponent<RapierAnimation>();
-                state.Begin(character, hand);
+                RapierAnimation animation = character.GetComponent<RapierAnimation>() ?? character.gameObject.AddComponent<RapierAnimation>();
+                animation.Begin(character, chainLevel);
             }
         }
 

@@ -25,7 +25,7 @@ namespace AlternatingRapier
         private Transform leftLower;
         private Transform leftHand;
         private RapierVisual weapon;
-        private int side;
+        private int chainLevel;
         private float started;
         private float lastPoseTime = -10f;
         private float lastStepTime = -10f;
@@ -103,11 +103,11 @@ namespace AlternatingRapier
         }
 
         /// <summary>
-        /// Starts posing one attack of the combo. attackSide is 0, 1 or 2 for the first, second and
-        /// third attack. The values from the previous attack are copied before Restore and the
+        /// Starts posing one attack of the combo. level is the chain level: 0, 1 or 2 for the first,
+        /// second and third attack. The values from the previous attack are copied before Restore and the
         /// field reassignments, because the chaining logic blends from them.
         /// </summary>
-        internal void Begin(Humanoid owner, int attackSide)
+        internal void Begin(Humanoid owner, int level)
         {
             // A new attack counts as a follow-up only for the same character, while still in an
             // attack, and within 0.3 s of the last posed frame. Follow-ups start from the previous
@@ -115,7 +115,7 @@ namespace AlternatingRapier
             carryFollowup = character == owner && owner.InAttack() && Time.time - lastPoseTime < 0.3f;
             // A wheel preparation is carried over only from the first attack into the second.
             // Every other transition starts at 0.
-            entryPreparation = carryFollowup && side == 0 && attackSide == 1 ? lastPreparation : 0f;
+            entryPreparation = carryFollowup && chainLevel == 0 && level == 1 ? lastPreparation : 0f;
             entryHand = lastHand;
             entryElbow = lastElbow;
             entryWrist = lastWrist;
@@ -131,7 +131,7 @@ namespace AlternatingRapier
             Restore();
             character = owner;
             animator = owner.GetComponentInChildren<Animator>();
-            side = attackSide;
+            chainLevel = level;
             capturedExtension = false;
             started = Time.time;
             enteredAttack = false;
@@ -343,23 +343,23 @@ namespace AlternatingRapier
             // Up to the hit, extension rises from 0.4×hit to hit. With hit 0.35 that is phase 0.14
             // to 0.35. After the hit it falls back along FencingStep.Recovery.
             float thrust = phase <= hit ? Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(hit * 0.4f, hit, phase)) : (1f - FencingStep.Recovery(phase, hit));
-            if (chestSweepWheel && phase > hit && side < 2) thrust = WheelMotion.HoldExtension(phase, hit);
+            if (chestSweepWheel && phase > hit && chainLevel < 2) thrust = WheelMotion.HoldExtension(phase, hit);
             Transform owner = character.transform;
             // thrustStart is the fraction of hit at which the arm and feet start their drive
             // forward.
-            float thrustStart = side == 2 ? 0.35f
-                : side == 0 ? 0.4f
+            float thrustStart = chainLevel == 2 ? 0.35f
+                : chainLevel == 0 ? 0.4f
                 : followupStyle == SecondThrustStyle.PalmUpShoulder ? 0.76f : 0.65f;
             // Shortens the second attack's wind-up by the preparation already done. With
             // entryPreparation 0.2 this gives (0.74−0.2)/0.8 = 0.675.
-            if (chestSweepWheel && side == 1) thrustStart = Mathf.Clamp01((0.74f - entryPreparation) / (1f - entryPreparation));
+            if (chestSweepWheel && chainLevel == 1) thrustStart = Mathf.Clamp01((0.74f - entryPreparation) / (1f - entryPreparation));
             PoseFootwork(phase, hit, thrustStart, ramp);
             if (videoMotion && chest)
             {
                 Save(chest);
                 float arm = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(hit * thrustStart, hit, phase));
                 float recovery = FencingStep.Recovery(phase, hit);
-                float twist = side == 2 ? Mathf.Lerp(-14f, 16f, arm) : Mathf.Lerp(-12f, 8f, arm);
+                float twist = chainLevel == 2 ? Mathf.Lerp(-14f, 16f, arm) : Mathf.Lerp(-12f, 8f, arm);
                 twist = Mathf.Lerp(twist, -8f, recovery);
                 chest.rotation = Quaternion.AngleAxis(twist * ramp * 0.4f, owner.up) * Quaternion.AngleAxis(5f * arm * (1f - recovery) * ramp, owner.right) * chest.rotation;
             }
@@ -368,18 +368,18 @@ namespace AlternatingRapier
             // the right shoulder, so they fit any body height.
             float upperY = owner.InverseTransformPoint(rightUpper.position).y;
             Vector3 guard = new Vector3(0.31f, upperY - 0.24f, 0.15f);
-            Vector3 thrust2 = new Vector3(side == 0 ? 0.08f : -0.04f, upperY - 0.09f, 0.78f);
-            if (side == 1)
+            Vector3 thrustPoint = new Vector3(chainLevel == 0 ? 0.08f : -0.04f, upperY - 0.09f, 0.78f);
+            if (chainLevel == 1)
             {
                 // radius is the full arm length, so the second attack's target is a straight-arm
                 // reach along direction.
                 float radius = Vector3.Distance(rightUpper.position, rightLower.position) + Vector3.Distance(rightLower.position, rightHand.position);
                 Vector3 direction = owner.TransformDirection(new Vector3(-0.12f, chestSweepWheel ? 0.04f : videoMotion ? 0.28f : -0.02f, 1f)).normalized;
-                thrust2 = owner.InverseTransformPoint(rightUpper.position + direction * radius);
+                thrustPoint = owner.InverseTransformPoint(rightUpper.position + direction * radius);
             }
-            Vector3 localHand = Vector3.Lerp(guard, thrust2, thrust);
+            Vector3 localHand = Vector3.Lerp(guard, thrustPoint, thrust);
             Vector3 guardElbow = new Vector3(0.9f, upperY - 0.5f, 0.05f);
-            bool palmUpThrust = side == 1 && followupStyle == SecondThrustStyle.PalmUpShoulder;
+            bool palmUpThrust = chainLevel == 1 && followupStyle == SecondThrustStyle.PalmUpShoulder;
             float palmUp = 0f;
             if (palmUpThrust)
             {
@@ -405,8 +405,8 @@ namespace AlternatingRapier
                         new Vector3(temple.x + 0.08f, upperY + 0.015f, temple.z + 0.1f), temple, toward);
                 }
                 else if (phase <= rest) localHand = temple;
-                else if (phase <= hit) localHand = Vector3.Lerp(temple, thrust2, Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(rest, hit, phase)));
-                else localHand = Vector3.Lerp(new Vector3(0.27f, upperY - 0.2f, 0.44f), thrust2, thrust);
+                else if (phase <= hit) localHand = Vector3.Lerp(temple, thrustPoint, Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(rest, hit, phase)));
+                else localHand = Vector3.Lerp(new Vector3(0.27f, upperY - 0.2f, 0.44f), thrustPoint, thrust);
                 // The palm turns up over the same span that the hand travels to the temple.
                 palmUp = Mathf.SmoothStep(0f, 1f, phase / peak);
                 Vector3 guardWristBendElbow = new Vector3(0.52f, upperY - 0.28f, 0.45f);
@@ -414,7 +414,7 @@ namespace AlternatingRapier
                 guardElbow = Vector3.Lerp(guardWristBendElbow, bentSideElbow, Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(rest, hit, phase)));
                 if (carryFollowup) guardElbow = Vector3.Lerp(entryElbow, guardElbow, Mathf.SmoothStep(0f, 1f, phase / peak));
             }
-            else if (side == 1)
+            else if (chainLevel == 1)
             {
                 Vector3 start = carryFollowup ? entryHand : new Vector3(0.31f, upperY - 0.24f, 0.32f);
                 Vector3 high = new Vector3(-0.10f, upperY - 0.16f, 0.48f);
@@ -424,14 +424,14 @@ namespace AlternatingRapier
                     float toward = Mathf.SmoothStep(0f, 1f, phase / peak);
                     localHand = Bezier(start, new Vector3(Mathf.Max(start.x, 0.22f), upperY - 0.16f, Mathf.Max(start.z, 0.58f)), new Vector3(0.08f, upperY - 0.16f, 0.58f), high, toward);
                 }
-                else if (phase <= hit) localHand = Vector3.Lerp(high, thrust2, Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(peak, hit, phase)));
-                else localHand = Vector3.Lerp(new Vector3(0.27f, upperY - 0.22f, 0.42f), thrust2, thrust);
+                else if (phase <= hit) localHand = Vector3.Lerp(high, thrustPoint, Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(peak, hit, phase)));
+                else localHand = Vector3.Lerp(new Vector3(0.27f, upperY - 0.22f, 0.42f), thrustPoint, thrust);
                 Vector3 bentHighElbow = new Vector3(0.65f, upperY - 0.35f, 0.48f);
                 guardElbow = carryFollowup ? Vector3.Lerp(entryElbow, bentHighElbow, Mathf.SmoothStep(0f, 1f, phase / peak)) : bentHighElbow;
             }
             Vector3 guardDirection = Vector3.forward;
             float finisherDrive = 0f;
-            if (side == 2)
+            if (chainLevel == 2)
             {
                 // Third attack timing: wind-up runs to 0.35×hit, the strike runs until hit+0.08,
                 // and recovery to guard runs from hit+0.1 to hit+0.4, but no later than 0.96.
@@ -452,24 +452,24 @@ namespace AlternatingRapier
                 guardElbow = Vector3.Lerp(new Vector3(0.55f, upperY - 0.16f, 0.4f), new Vector3(0.88f, upperY - 0.4f, 0.18f), strike);
                 if (carryFollowup) guardElbow = Vector3.Lerp(entryElbow, guardElbow, windup);
                 finisherDrive = windup;
-                Vector3 start2 = videoMotion ? new Vector3(-0.18f, 0.88f, -0.35f).normalized : new Vector3(-0.4f, 0.55f, 0.73f).normalized;
-                Vector3 second2 = videoMotion ? new Vector3(0.32f, -0.74f, 0.59f).normalized : new Vector3(0.65f, -0.50f, 0.57f).normalized;
+                Vector3 strikeFrom = videoMotion ? new Vector3(-0.18f, 0.88f, -0.35f).normalized : new Vector3(-0.4f, 0.55f, 0.73f).normalized;
+                Vector3 strikeTo = videoMotion ? new Vector3(0.32f, -0.74f, 0.59f).normalized : new Vector3(0.65f, -0.50f, 0.57f).normalized;
                 // Blade direction: it first eases out of forward during wind-up, then sweeps from
                 // the start direction to the end direction during the strike, and returns to
                 // forward in recovery.
-                guardDirection = Vector3.Slerp(start2, second2, strike);
+                guardDirection = Vector3.Slerp(strikeFrom, strikeTo, strike);
                 guardDirection = Vector3.Slerp(Vector3.forward, guardDirection, windup);
                 guardDirection = Vector3.Slerp(guardDirection, Vector3.forward, recover);
             }
             // Preparation is positive only during the first attack's wheel window. Its value is
             // kept in lastPreparation for the next Begin.
-            float wheelPreparation = chestSweepWheel && side == 0 ? WheelMotion.Preparation(phase, hit) : 0f;
+            float wheelPreparation = chestSweepWheel && chainLevel == 0 ? WheelMotion.Preparation(phase, hit) : 0f;
             bool wheelInBody = wheelPreparation > 0f;
-            bool chestSweepMotion = (chestSweepWheel && side > 0) || wheelInBody;
+            bool chestSweepMotion = (chestSweepWheel && chainLevel > 0) || wheelInBody;
             WheelPose wheel = default;
             if (chestSweepMotion)
             {
-                Vector3 extension = carryFollowup ? entryHand : thrust2;
+                Vector3 extension = carryFollowup ? entryHand : thrustPoint;
                 if (wheelInBody)
                 {
                     // The hand and wrist at the start of the preparation are captured once per
@@ -482,19 +482,19 @@ namespace AlternatingRapier
                     }
                     // The wheel is computed on MotionVector values. Motion and Unity convert
                     // between that type and Vector3 without changing the components.
-                    wheel = WheelMotion.Second(wheelPreparation * 0.5f, 0.5f, upperY, Motion(preparationFrom), Motion(thrust2));
+                    wheel = WheelMotion.Second(wheelPreparation * 0.5f, 0.5f, upperY, Motion(preparationFrom), Motion(thrustPoint));
                     // From phase 0.79 to 0.99 the preparation hand settles back to guard.
                     float settle = Mathf.SmoothStep(0f, 1f, (phase - 0.79f) / 0.2f);
                     wheel.Hand = Motion(Vector3.Lerp(Unity(wheel.Hand), guard, settle));
                 }
-                else if (side == 1)
+                else if (chainLevel == 1)
                 {
                     // The second attack's wheel begins at the fraction already prepared. With
                     // entryPreparation 0.5 and phase 0 it is evaluated at 0.5×hit and reaches hit
                     // at the strike.
                     float phaseAtStrike = Mathf.Lerp(entryPreparation, 1f, Mathf.Clamp01(phase / hit)) * hit;
                     wheel = WheelMotion.Second(phase > hit ? phase : phaseAtStrike, hit, upperY,
-                        Motion(entryPreparation > 0f ? preparationFrom : extension), Motion(thrust2));
+                        Motion(entryPreparation > 0f ? preparationFrom : extension), Motion(thrustPoint));
                     if (entryPreparation > 0f)
                     {
                         // The hand eases from the carried position into the wheel over the first
@@ -515,7 +515,7 @@ namespace AlternatingRapier
             // Written every frame, so only the most recent frame's preparation carries into the
             // next attack.
             lastPreparation = wheelPreparation;
-            if (side == 0 && carryFollowup)
+            if (chainLevel == 0 && carryFollowup)
                 localHand = Vector3.Lerp(entryHand, localHand, Mathf.SmoothStep(0f, 1f, phase / (hit * 0.4f)));
             Vector3 desired = owner.TransformPoint(localHand);
             Vector3 elbow = owner.TransformPoint(guardElbow);
@@ -538,7 +538,7 @@ namespace AlternatingRapier
                 // The elbow is set one forearm length back from the hand along the desired wrist's
                 // forearm axis, so the solved arm can hold that wrist without twisting.
                 elbow = desired - desiredWrist * lowerAxis * forearm;
-                if (side == 1 || wheelInBody)
+                if (chainLevel == 1 || wheelInBody)
                 {
                     Vector3 local = owner.InverseTransformPoint(elbow);
                     // Keeps the elbow at least 0.28 in front of the owner, so the arm does not
@@ -548,7 +548,7 @@ namespace AlternatingRapier
                 }
             }
             // The smaller reach margin lets the second attack's arm come closer to full extension.
-            SolveArm(rightUpper, rightLower, rightHand, desired, elbow, ramp, side == 1 ? 0.0004f : 0.001f);
+            SolveArm(rightUpper, rightLower, rightHand, desired, elbow, ramp, chainLevel == 1 ? 0.0004f : 0.001f);
             Save(rightHand);
             // Points the blade at a spot 2.2 ahead at shoulder height. The palm-up thrust points
             // straight forward instead.
@@ -570,7 +570,7 @@ namespace AlternatingRapier
                 rightLower.rotation = Quaternion.AngleAxis(roll * ramp, forearmAxis) * rightLower.rotation;
                 rightHand.rotation = Quaternion.Slerp(before, desiredWrist, ramp);
             }
-            else if (side == 2)
+            else if (chainLevel == 2)
             {
                 Vector3 currentBlade = rightHand.InverseTransformDirection(oldBlade);
                 Quaternion windupRotation = owner.rotation * entryWrist;
@@ -626,17 +626,17 @@ namespace AlternatingRapier
             // as the guard: neither the left item field nor the visible left item hash is set.
             if (leftUpper && leftLower && leftHand && equipment != null && !HasLeftItem(character) && !(VisualLeftItem?.GetValue(equipment) is int leftHash && leftHash != 0))
             {
-                Vector3 localShield = owner.TransformPoint(new Vector3(-0.30f, upperY - 0.25f, -0.04f));
-                Vector3 localHip = owner.TransformPoint(new Vector3(-0.75f, upperY - 0.45f, -0.2f));
+                Vector3 shieldPoint = owner.TransformPoint(new Vector3(-0.30f, upperY - 0.25f, -0.04f));
+                Vector3 hipPoint = owner.TransformPoint(new Vector3(-0.75f, upperY - 0.45f, -0.2f));
                 if (videoMotion)
                 {
                     // For the third attack the left arm rises and falls once in a sine arc. For
                     // the others it follows the thrust extension.
-                    float pairing = side == 2 ? Mathf.Sin(Mathf.PI * Mathf.Clamp01(phase / Mathf.Min(0.96f, hit + 0.4f))) : thrust;
-                    localShield = owner.TransformPoint(Vector3.Lerp(new Vector3(-0.30f, upperY - 0.34f, -0.12f), new Vector3(-0.48f, upperY - 0.08f, -0.43f), pairing));
-                    localHip = owner.TransformPoint(new Vector3(-0.80f, upperY - 0.24f, -0.30f));
+                    float pairing = chainLevel == 2 ? Mathf.Sin(Mathf.PI * Mathf.Clamp01(phase / Mathf.Min(0.96f, hit + 0.4f))) : thrust;
+                    shieldPoint = owner.TransformPoint(Vector3.Lerp(new Vector3(-0.30f, upperY - 0.34f, -0.12f), new Vector3(-0.48f, upperY - 0.08f, -0.43f), pairing));
+                    hipPoint = owner.TransformPoint(new Vector3(-0.80f, upperY - 0.24f, -0.30f));
                 }
-                SolveArm(leftUpper, leftLower, leftHand, localShield, localHip, ramp * 0.9f, 0.001f);
+                SolveArm(leftUpper, leftLower, leftHand, shieldPoint, hipPoint, ramp * 0.9f, 0.001f);
                 if (leftRig != null) leftHand.localRotation = Quaternion.Slerp(leftHand.localRotation, leftRig.WristRest, ramp * 0.9f);
             }
         }
@@ -729,10 +729,10 @@ namespace AlternatingRapier
             // A left item counts when either the humanoid's left item field or the visual
             // equipment's left hash is set.
             bool leftItem = HasLeftItem(character) || equipment && VisualLeftItem?.GetValue(equipment) is int leftHash && leftHash != 0;
-            bool guardPose = !Plugin.FencingBlock.Value || !Plugin.Equipped(character) || leftItem ||
+            bool noGuard = !Plugin.FencingBlock.Value || !Plugin.Equipped(character) || leftItem ||
                 character.IsDead() || character.InAttack() || character.InDodge() || character.IsStaggering() || character.IsSwimming() || character.IsAttached() ||
                 active && !enteredAttack && Time.time - started < 0.45f;
-            if (guardPose)
+            if (noGuard)
             {
                 blockWeight = 0f;
                 return false;
@@ -891,7 +891,7 @@ namespace AlternatingRapier
             entryRightStep = lastRightStep;
             entryLeftStep = lastLeftStep;
             useFootwork = Plugin.FencingFootwork.Value && feetReady;
-            advance = side == 2 ? 0.65f : side == 0 ? Plugin.FirstAdvance.Value : Plugin.SecondAdvance.Value;
+            advance = chainLevel == 2 ? 0.65f : chainLevel == 0 ? Plugin.FirstAdvance.Value : Plugin.SecondAdvance.Value;
             authoredDistance = pendingDistance = 0f;
             motionReady = false;
         }

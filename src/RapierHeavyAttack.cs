@@ -40,13 +40,13 @@ namespace AlternatingRapier
             private static void Postfix(Humanoid __instance, bool __1, bool __result, Attack ___m_currentAttack)
             {
                 if (!__result || !(__instance is Player)) return;
-                var attack = __instance.GetComponent<RapierHeavyAttack>();
+                var heavy = __instance.GetComponent<RapierHeavyAttack>();
                 if (__1 && IsRapier(__instance.GetCurrentWeapon()))
                 {
-                    if (!attack) attack = __instance.gameObject.AddComponent<RapierHeavyAttack>();
-                    attack.Begin(__instance, ___m_currentAttack);
+                    if (!heavy) heavy = __instance.gameObject.AddComponent<RapierHeavyAttack>();
+                    heavy.Begin(__instance, ___m_currentAttack);
                 }
-                else attack?.Cancel();
+                else heavy?.Cancel();
             }
         }
 
@@ -59,8 +59,8 @@ namespace AlternatingRapier
             /// </summary>
             private static void Postfix(Attack __instance, Humanoid ___m_character)
             {
-                var active = ___m_character ? ___m_character.GetComponent<RapierHeavyAttack>() : null;
-                if (active && active.attack == __instance) active.Cancel();
+                var heavy = ___m_character ? ___m_character.GetComponent<RapierHeavyAttack>() : null;
+                if (heavy && heavy.attack == __instance) heavy.Cancel();
             }
         }
 
@@ -91,12 +91,12 @@ namespace AlternatingRapier
             if (!view || !view.IsValid() || !view.IsOwner() || !IsRapier(weapon)) return;
             // The grant is tied to this exact weapon instance; Update and Begin drop it once the
             // held weapon changes.
-            var state = character.GetComponent<RapierHeavyAttack>() ?? character.gameObject.AddComponent<RapierHeavyAttack>();
-            state.owner = character;
-            state.view = view;
-            state.riposteWeapon = weapon;
+            var heavy = character.GetComponent<RapierHeavyAttack>() ?? character.gameObject.AddComponent<RapierHeavyAttack>();
+            heavy.owner = character;
+            heavy.view = view;
+            heavy.riposteWeapon = weapon;
             // A short parried heavy may finish before the next Update, so hold the grant briefly.
-            state.riposte.Grant(Time.time, Plugin.HeavyParryWindow.Value);
+            heavy.riposte.Grant(Time.time, Plugin.HeavyParryWindow.Value);
         }
 
         private void Update()
@@ -224,7 +224,7 @@ namespace AlternatingRapier
 
         internal void UpdateSpeed()
         {
-            if (Refresh(out var state, out _, out _))
+            if (Refresh(out _, out _, out _))
                 animator.speed = speed.Apply(animator.speed, Frozen);
         }
 

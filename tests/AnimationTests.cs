@@ -10,7 +10,7 @@ namespace AlternatingRapier.Tests;
 public class AnimationTests
 {
     /// <summary>Clicks the primary attack the given number of times, 0.6 s apart, and records a probe every frame.</summary>
-    private static List<Vector3> Combo(string item, int attacks, Func<Player, Vector3> probe, List<int> sides = null, Action<Player> setup = null)
+    private static List<Vector3> Combo(string item, int attacks, Func<Player, Vector3> probe, List<int> chainLevels = null, Action<Player> setup = null)
     {
         Player player = Host.Spawn(item);
         setup?.Invoke(player);
@@ -22,7 +22,7 @@ public class AnimationTests
             {
                 EngineLoop.Frame(0.02f);
                 samples.Add(probe(player));
-                if (player.GetComponent<RapierAnimation>() is { } animation && frame == 10) sides?.Add(Host.Field<int>(animation, "side"));
+                if (player.GetComponent<RapierAnimation>() is { } animation && frame == 10) chainLevels?.Add(Host.Field<int>(animation, "chainLevel"));
             }
         }
         Host.Run(1.2f);
@@ -38,10 +38,10 @@ public class AnimationTests
     [Fact]
     public void ComboPosesTheArmOnEachOfThreeTriggersAndEachStyleChangesThePath()
     {
-        var sides = new List<int>();
-        var rapier = Combo("Rapier_Silver", 3, Hand, sides);
+        var chainLevels = new List<int>();
+        var rapier = Combo("Rapier_Silver", 3, Hand, chainLevels);
         var iron = Combo("SwordIron", 3, Hand);
-        Assert.Equal(new[] { 0, 1, 2 }, sides);
+        Assert.Equal(new[] { 0, 1, 2 }, chainLevels);
         Assert.True(Apart(rapier, iron, 0, 30) > 0.1f);
         Assert.True(Apart(rapier, iron, 30, 60) > 0.1f);
         Assert.True(Apart(rapier, iron, 60, 90) > 0.1f);
