@@ -22,17 +22,17 @@ namespace AlternatingRapier {
                 // The inverse bind pose gives each bone's bind transform in the skin's space; its
                 // translation is the joint position.
                 Matrix4x4 wi = binds[i].inverse, wj = binds[j].inverse, wh = binds[h].inverse;
-                Vector3 bind = wj.MultiplyPoint3x4(Vector3.zero) - wi.MultiplyPoint3x4(Vector3.zero);
-                Vector3 wrist = wh.MultiplyPoint3x4(Vector3.zero) - wj.MultiplyPoint3x4(Vector3.zero);
+                Vector3 upperArm = wj.MultiplyPoint3x4(Vector3.zero) - wi.MultiplyPoint3x4(Vector3.zero);
+                Vector3 forearm = wh.MultiplyPoint3x4(Vector3.zero) - wj.MultiplyPoint3x4(Vector3.zero);
                 // The swing axis is perpendicular to the upper arm and the frame's facing
                 // direction, and is shared by both bases.
-                Vector3 forward = skin.transform.InverseTransformDirection(-frame.up), swing = Vector3.Cross(bind, forward).normalized;
+                Vector3 forward = skin.transform.InverseTransformDirection(-frame.up), swing = Vector3.Cross(upperArm, forward).normalized;
                 if (swing.sqrMagnitude < 0.01f) continue; // right on the humerus axis has no stable yaw basis
 
                 // Bone axes are expressed in each bone's own bind frame, so the bases do not
                 // depend on the rig's axis convention.
-                Vector3 upperReference = Quaternion.Inverse(wi.rotation) * bind.normalized;
-                Vector3 lowerReference = Quaternion.Inverse(wj.rotation) * wrist.normalized;
+                Vector3 upperReference = Quaternion.Inverse(wi.rotation) * upperArm.normalized;
+                Vector3 lowerReference = Quaternion.Inverse(wj.rotation) * forearm.normalized;
                 return new ArmRig {
                     UpperBasis = Quaternion.Inverse(Quaternion.LookRotation(upperReference, Quaternion.Inverse(wi.rotation) * swing)),
                     LowerBasis = Quaternion.Inverse(Quaternion.LookRotation(lowerReference, Quaternion.Inverse(wj.rotation) * swing)),
@@ -47,9 +47,9 @@ namespace AlternatingRapier {
             Quaternion relative = desiredLocal*Quaternion.Inverse(WristRest);
             // Swing-twist: the vector part projected on the forearm axis gives the twist
             // component.
-            float wrist = Vector3.Dot(new Vector3(relative.x,relative.y,relative.z), LowerAxis.normalized);
+            float twist = Vector3.Dot(new Vector3(relative.x,relative.y,relative.z), LowerAxis.normalized);
             // Doubles the half-angle and wraps it to -180..180 before clamping.
-            return Mathf.Clamp(Mathf.DeltaAngle(0,2*Mathf.Atan2(wrist,relative.w)*Mathf.Rad2Deg), -80, 80);
+            return Mathf.Clamp(Mathf.DeltaAngle(0,2*Mathf.Atan2(twist,relative.w)*Mathf.Rad2Deg), -80, 80);
         }
 
         internal Quaternion LimitWrist(Quaternion local) {

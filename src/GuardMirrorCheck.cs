@@ -37,8 +37,8 @@ namespace AlternatingRapier
                 var hand = all.First(t => t.name == "RightHand");
                 var upperArm = all.First(t => t.name == "RightArm");
                 var leftUpperArm = all.First(t => t.name == "LeftArm");
-                var forearmForMirror = all.First(t => t.name == "RightForeArm");
-                var rigForMirror = ArmRig.Read(root.GetComponent<Animator>(), upperArm, forearmForMirror, hand, sandbox.transform);
+                var forearm = all.First(t => t.name == "RightForeArm");
+                var rig = ArmRig.Read(root.GetComponent<Animator>(), upperArm, forearm, hand, sandbox.transform);
                 string[] poses = { "IdleTweaked", "Sword And Shield Idle", "Fencing guard" };
                 foreach (var pose in poses)
                 {
@@ -59,7 +59,7 @@ namespace AlternatingRapier
                         hand.rotation = handRotation;
                         var attachment = Object.Instantiate(ItemManager.Instance.GetItem(item).ItemPrefab.transform.Find("attach").gameObject, socket, false).transform;
                         attachment.localPosition = Vector3.zero; attachment.localRotation = Quaternion.identity;
-                        attachment.GetComponent<RapierVisual>().AlignGrip(hand, Quaternion.Inverse(rigForMirror.WristRest) * rigForMirror.LowerAxis);
+                        attachment.GetComponent<RapierVisual>().AlignGrip(hand, Quaternion.Inverse(rig.WristRest) * rig.LowerAxis);
                         var model = attachment.Find("RapierMesh");
                         if (pose == "Fencing guard")
                         {
@@ -67,23 +67,22 @@ namespace AlternatingRapier
                             var index = all.First(t => t.name == "RightHandIndex1");
                             var pinky = all.First(t => t.name == "RightHandPinky1");
                             var middle = all.First(t => t.name == "RightHandMiddle1");
-                            var grip = hand;
                             var primary = (pinky.position - index.position).normalized;
-                            var tangent = (middle.position - grip.position).normalized;
+                            var tangent = (middle.position - hand.position).normalized;
                             var secondary = Vector3.Cross(primary, tangent).normalized;
-                            var localTarget = grip.InverseTransformDirection(secondary);
-                            var currentTip = grip.InverseTransformDirection(model.TransformDirection(Vector3.up));
+                            var localTarget = hand.InverseTransformDirection(secondary);
+                            var currentTip = hand.InverseTransformDirection(model.TransformDirection(Vector3.up));
                             // Maps the current blade tip onto a fixed local direction (0, .16, 1),
                             // with the finger-derived target fixed to the -X side, so the tip ends
                             // slightly raised above straight forward.
-                            grip.rotation = Quaternion.LookRotation(new Vector3(0f, .16f, 1f).normalized, -Vector3.right) *
+                            hand.rotation = Quaternion.LookRotation(new Vector3(0f, .16f, 1f).normalized, -Vector3.right) *
                                 Quaternion.Inverse(Quaternion.LookRotation(currentTip, Vector3.ProjectOnPlane(localTarget, currentTip)));
                         }
                         report.AppendLine("Model X=" + model.TransformDirection(Vector3.right).ToString("F4") +
                             " lateral Z=" + model.TransformDirection(Vector3.forward).ToString("F4"));
                         // Mean of the guard vertices away from the blade axis, with and without mirroring.
                         Vector3 before = Vector3.zero, mirrored = Vector3.zero; int count = 0;
-                        foreach (var filter in attachment.Find("RapierMesh").GetComponentsInChildren<MeshFilter>(true))
+                        foreach (var filter in model.GetComponentsInChildren<MeshFilter>(true))
                             foreach (var vertex in filter.sharedMesh.vertices)
                             {
                                 var local = model.InverseTransformPoint(filter.transform.TransformPoint(vertex));

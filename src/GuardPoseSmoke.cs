@@ -88,8 +88,8 @@ namespace AlternatingRapier
                     var nativeLocalPositions = nativeLegBones.Select(b => b.localPosition).ToArray();
                     var nativeLocalRotations = nativeLegBones.Select(b => b.localRotation).ToArray();
                     Call(animation, "ApplyGuardArms", 1f, 1f);
-                    var rootFoot = (Transform)Field("rightFoot").GetValue(animation);
-                    var nativeLeft = (Transform)Field("leftFoot").GetValue(animation);
+                    var rightFootBone = (Transform)Field("rightFoot").GetValue(animation);
+                    var leftFootBone = (Transform)Field("leftFoot").GetValue(animation);
                     for (int i = 0; i < nativeLegBones.Length; i++)
                         Require(nativeLegBones[i].localPosition.Equals(nativeLocalPositions[i]) && nativeLegBones[i].localRotation.Equals(nativeLocalRotations[i]),
                             "Guard changed native lower-body animation: " + clipName + " / " + nativeLegBones[i].name);
@@ -126,8 +126,8 @@ namespace AlternatingRapier
                     poses.Add(new PoseView { name = clipName + "-" + sample.ToString("F2", CultureInfo.InvariantCulture),
                         hip = host.transform.InverseTransformPoint(((Transform)Field("hips").GetValue(animation)).position),
                         wrist = host.transform.InverseTransformPoint(((Transform)Field("leftHand").GetValue(animation)).position),
-                        rightFoot = host.transform.InverseTransformPoint(rootFoot.position),
-                        leftFoot = host.transform.InverseTransformPoint(nativeLeft.position),
+                        rightFoot = host.transform.InverseTransformPoint(rightFootBone.position),
+                        leftFoot = host.transform.InverseTransformPoint(leftFootBone.position),
                         rightHand = host.transform.InverseTransformPoint(grip.position), meshes = meshes });
                 }
                 WriteExport(exportPath, poses.ToArray());

@@ -84,35 +84,35 @@ public static class NeedleBlade {
         // Example: a slot of 1.0 with LengthMultiplier 1.2 gives a target blade length of 1.2.
         float slotLength = (slotDist - slotProx).magnitude * lengthMul;
 
-        Mesh sword = meshFilter.sharedMesh;
-        Bounds extents = sword.bounds;
-        int extentAxis = LongestAxis(extents.size);     // blade axis of the needle mesh
-        Vector3 extentDir = AxisVector(extentAxis);
+        Mesh needleMesh = meshFilter.sharedMesh;
+        Bounds meshBounds = needleMesh.bounds;
+        int meshAxis = LongestAxis(meshBounds.size);     // blade axis of the needle mesh
+        Vector3 meshDir = AxisVector(meshAxis);
         // XOR lets FlipNeedle invert whichever direction the taper test picked.
-        if (TipIsAtMinEnd(sword, extentAxis) ^ flip) extentDir = -extentDir;
+        if (TipIsAtMinEnd(needleMesh, meshAxis) ^ flip) meshDir = -meshDir;
 
-        float meshLength = extents.size[extentAxis];
+        float meshLength = meshBounds.size[meshAxis];
         // Guards against division by zero on a degenerate mesh. Example: slot 1.2 over mesh 2.4
         // gives scale 0.5.
         float scale = slotLength / Mathf.Max(meshLength, 0.0001f);
         Vector3 scaleV = Vector3.one * scale * thicknessMul;
         // Only the cross-section gets the thickness multiplier. With scale 0.5 and 0.12, the width
         // axes are 0.06 and the blade axis stays 0.5.
-        scaleV[extentAxis] = scale;                     // length stays true either way
+        scaleV[meshAxis] = scale;                     // length stays true either way
 
-        Vector3 meshProx = extents.center - extentDir * extents.extents[extentAxis];
+        Vector3 meshProx = meshBounds.center - meshDir * meshBounds.extents[meshAxis];
         GameObject blade = new GameObject("NeedleBlade") { layer = placeholder.gameObject.layer };
         blade.transform.SetParent(bladeHome, false);
 
         // Align the needle's tip direction with the slot first, then roll around the slot axis, so
         // roll never changes where the tip points.
-        Quaternion rot = Quaternion.AngleAxis(roll, slotDir) * Quaternion.FromToRotation(extentDir, slotDir);
+        Quaternion rot = Quaternion.AngleAxis(roll, slotDir) * Quaternion.FromToRotation(meshDir, slotDir);
         blade.transform.localRotation = rot;
         blade.transform.localScale = scaleV;
         // Put the needle's base at the placeholder's hilt end, shifted by the inset.
         blade.transform.localPosition = slotProx + slotDir * baseInset - rot * Vector3.Scale(meshProx, scaleV);
 
-        blade.AddComponent<MeshFilter>().sharedMesh = sword;
+        blade.AddComponent<MeshFilter>().sharedMesh = needleMesh;
         var renderer = blade.AddComponent<MeshRenderer>();
         renderer.sharedMaterials = meshRenderer.sharedMaterials;
         renderer.shadowCastingMode = meshRenderer.shadowCastingMode;

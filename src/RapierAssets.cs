@@ -161,15 +161,15 @@ internal static class RapierAssets
             // A node may only name an earlier node as its parent, so nodes[parent] is always
             // already built and the hierarchy cannot loop; -1 attaches the node to the root.
             if (parent < -1 || parent >= i) throw new InvalidDataException("Invalid rapier hierarchy.");
-            var go = new GameObject(name).transform;
-            go.SetParent(parent < 0 ? root : nodes[parent], false);
-            go.localPosition = ReadVector(reader);
+            var node = new GameObject(name).transform;
+            node.SetParent(parent < 0 ? root : nodes[parent], false);
+            node.localPosition = ReadVector(reader);
             // Guard-forward models are mirrored along z, so node offsets are flipped too, keeping
             // parts aligned with their mirrored vertices.
             if (guardFacesPlus)
-                go.localPosition = Vector3.Scale(go.localPosition, new Vector3(1f, 1f, -1f));
-            go.gameObject.layer = root.gameObject.layer;
-            nodes[i] = go;
+                node.localPosition = Vector3.Scale(node.localPosition, new Vector3(1f, 1f, -1f));
+            node.gameObject.layer = root.gameObject.layer;
+            nodes[i] = node;
             int mode = reader.ReadInt32();
             if (mode < 0 || mode > 5) throw new InvalidDataException("Invalid material mode.");
             int vertexCount = reader.ReadInt32();
@@ -225,11 +225,11 @@ internal static class RapierAssets
                     }
                     // Tangents are computed after the final UVs, since they depend on them.
                     uniqueMesh.RecalculateBounds(); uniqueMesh.RecalculateTangents();
-                var filter = go.gameObject.AddComponent<MeshFilter>();
+                var filter = node.gameObject.AddComponent<MeshFilter>();
                 filter.sharedMesh = uniqueMesh;
-                var renderer = go.gameObject.AddComponent<MeshRenderer>();
+                var renderer = node.gameObject.AddComponent<MeshRenderer>();
                 renderer.sharedMaterial = Material(material, model, mode);
-                if (mode == 1) go.gameObject.AddComponent<RapierIridescence>();
+                if (mode == 1) node.gameObject.AddComponent<RapierIridescence>();
             }
             // Any bytes left over mean the file does not match this layout, so the whole model is
             // rejected.

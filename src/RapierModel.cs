@@ -60,7 +60,7 @@ internal static class RapierModel
 
         foreach (var group in prefab.GetComponentsInChildren<LODGroup>(true)) group.enabled = false;
         // Hides the original sword without deleting it, so its components stay in place.
-        foreach (var renderer2 in attach.GetComponentsInChildren<Renderer>(true)) renderer2.enabled = false;
+        foreach (var original in attach.GetComponentsInChildren<Renderer>(true)) original.enabled = false;
         attach.gameObject.AddComponent<RapierVisual>().BladeAxis = bladeAxis;
 
         var generated = new GameObject("RapierMesh").transform;
@@ -104,13 +104,13 @@ internal static class RapierModel
                 top = Mathf.Max(top, model.InverseTransformPoint(filter.transform.TransformPoint(point)).y);
             }
         }
-        float tip = 0.08f;
+        float socket = 0.08f;
         // If several transforms are named BladeSocket, the last one visited sets the trail base.
         foreach (var child in model.GetComponentsInChildren<Transform>(true))
-            if (child.name == "BladeSocket") tip = model.InverseTransformPoint(child.position).y;
+            if (child.name == "BladeSocket") socket = model.InverseTransformPoint(child.position).y;
         // The socket height is the trail base and the measured top is the trail tip, e.g. socket
         // 0.08 and top 1.15 span 1.07 units.
-        RapierTrail.Bind(model.parent, model, tip, top);
+        RapierTrail.Bind(model.parent, model, socket, top);
         ConfigureDropPhysics(prefab, model);
     }
 
@@ -157,7 +157,7 @@ internal static class RapierModel
         if (Vector3.Dot(ironBounds.center, bladeAxis) < 0f) bladeAxis = -bladeAxis;
 
         foreach (var group in prefab.GetComponentsInChildren<LODGroup>(true)) group.enabled = false;
-        foreach (var renderer2 in attach.GetComponentsInChildren<Renderer>(true)) renderer2.enabled = false;
+        foreach (var original in attach.GetComponentsInChildren<Renderer>(true)) original.enabled = false;
         attach.gameObject.AddComponent<RapierVisual>().BladeAxis = bladeAxis;
 
         var generated = new GameObject("RapierMesh").transform;

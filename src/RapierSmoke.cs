@@ -18,18 +18,18 @@ namespace AlternatingRapier
     {
         internal static void Run()
         {
-            string out_ = Environment.GetEnvironmentVariable("RAPIER_SMOKE_REPORT");
+            string reportPath = Environment.GetEnvironmentVariable("RAPIER_SMOKE_REPORT");
             // The whole test is opt-in: with no report path, Run does nothing and the game is not
             // quit.
-            if (string.IsNullOrEmpty(out_)) return;
+            if (string.IsNullOrEmpty(reportPath)) return;
             // The Mistwalker dump and the mirror check run before the main checks and outside
             // their try blocks, so an exception there ends Run before any report is written.
             if (!string.IsNullOrEmpty(Environment.GetEnvironmentVariable("RAPIER_MIST_INSPECT")))
-                MistwalkerInspection.Run(Path.ChangeExtension(out_, "mistwalker.txt"));
+                MistwalkerInspection.Run(Path.ChangeExtension(reportPath, "mistwalker.txt"));
             StringBuilder report = new StringBuilder();
             bool pass = true;
             if (!string.IsNullOrEmpty(Environment.GetEnvironmentVariable("RAPIER_MIRROR_CHECK")))
-                GuardMirrorCheck.Run(Path.ChangeExtension(out_, "handedness.txt"));
+                GuardMirrorCheck.Run(Path.ChangeExtension(reportPath, "handedness.txt"));
 
             try
             {
@@ -40,7 +40,7 @@ namespace AlternatingRapier
                 foreach (Transform joint in animator.GetComponentsInChildren<Transform>(true))
                     if (joint.name.Replace("_", "").EndsWith("LeftHand", StringComparison.OrdinalIgnoreCase)) leftHand = joint;
                 if (!leftHand) throw new Exception("Left hand not found on player prefab");
-                System.Collections.Generic.List<GuardFingerPose> hipFist = GuardFingerPose.Read(animator, leftHand);
+                List<GuardFingerPose> hipFist = GuardFingerPose.Read(animator, leftHand);
                 // Fifteen is three joints on each of five fingers; a NaN w below means the
                 // closed-fist rotation was never calibrated.
                 if (hipFist.Count != 15) throw new Exception("Expected 15 calibrated finger joints, got " + hipFist.Count);
@@ -71,8 +71,8 @@ namespace AlternatingRapier
                     if (!p.GetComponent<Rigidbody>()) throw new Exception("No drop body");
                     if (!p.GetComponent<CapsuleCollider>()) throw new Exception("No drop collider");
                     if (!PrefabManager.Cache.GetPrefab<GameObject>(d.Station)) throw new Exception("Unknown station " + d.Station);
-                    foreach (RequirementConfig i in d.Recipe)
-                        if (!PrefabManager.Cache.GetPrefab<GameObject>(i.Item)) throw new Exception("Unknown ingredient " + i.Item);
+                    foreach (RequirementConfig requirement in d.Recipe)
+                        if (!PrefabManager.Cache.GetPrefab<GameObject>(requirement.Item)) throw new Exception("Unknown ingredient " + requirement.Item);
                     if (d.BalancePrefab != null)
                     {
                         // FixReferences is called before the station and ingredient checks so they
@@ -94,12 +94,12 @@ namespace AlternatingRapier
                         Dictionary<string, int[]> expected = new Dictionary<string, int[]> {
                             {"SwordGold", new int[] {1,0,0,0}},{"Gold", new int[] {20,10,20,40}},{orb, new int[] {1,1,2,4}}};
                         if (r.m_resources.Length != 3) throw new Exception("Expected exactly three ingredients");
-                        foreach (Piece.Requirement i in r.m_resources)
+                        foreach (Piece.Requirement requirement in r.m_resources)
                         {
-                            string name = i.m_resItem.gameObject.name;
+                            string name = requirement.m_resItem.gameObject.name;
                             if (!expected.ContainsKey(name)) throw new Exception("Unexpected ingredient " + name);
                             for (int q = 1; q <= 4; ++q)
-                                if (i.GetAmount(q) != expected[name][q - 1]) throw new Exception("Wrong cost for " + name + " at quality " + q + ": " + i.GetAmount(q));
+                                if (requirement.GetAmount(q) != expected[name][q - 1]) throw new Exception("Wrong cost for " + name + " at quality " + q + ": " + requirement.GetAmount(q));
                             // Removing each matched ingredient lets the count check below catch
                             // one that is missing, and a duplicate entry throws as unexpected on
                             // its second visit.
@@ -132,16 +132,16 @@ namespace AlternatingRapier
             try { HeavyAttackSmoke.Check(report); }
             catch (Exception e) { pass = false; report.AppendLine("FAIL heavy attack: " + e); }
 
-            try { GuardPoseSmoke.Check(report, Path.ChangeExtension(out_, "guard-pose.json")); }
+            try { GuardPoseSmoke.Check(report, Path.ChangeExtension(reportPath, "guard-pose.json")); }
             catch (Exception e) { pass = false; report.AppendLine("FAIL guard pose: " + e); }
 
             // The count printed is the catalog size; it appears only when the hip fist, every
             // weapon, the heavy attack and the guard pose checks all passed.
             report.AppendLine(pass ? "ALL " + RapierCatalog.All.Length + " PASS" : "FAILED");
-            File.WriteAllText(out_, report.ToString());
+            File.WriteAllText(reportPath, report.ToString());
             // With the Null graphics device, as in batch mode, no preview can be rendered, so none
             // is attempted.
-            if (SystemInfo.graphicsDeviceType != GraphicsDeviceType.Null) RenderPreview(Path.ChangeExtension(out_, "png"));
+            if (SystemInfo.graphicsDeviceType != GraphicsDeviceType.Null) RenderPreview(Path.ChangeExtension(reportPath, "png"));
             Plugin.LogInfo(report.ToString());
             // Quit comes last so the report file and log are written first.
             Application.Quit();

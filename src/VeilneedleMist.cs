@@ -8,7 +8,7 @@ namespace AlternatingRapier {
   internal static void Add(GameObject prefab) {
    // Called once per prefab load; the early return below makes a repeat call a no-op.
    var root=prefab.transform.Find("attach/RapierMesh");
-   if ((bool)root.Find(EffectName)) return;
+   if (root.Find(EffectName)) return;
    var source=PrefabManager.Cache.GetPrefab<GameObject>("SwordMistwalker").transform;
    var native=source.Find("attach"); var visual=native.Find("Mistwalker");
    var bladeMesh=root.Find("Veilneedle_1").GetComponent<MeshFilter>().sharedMesh;
@@ -23,7 +23,7 @@ namespace AlternatingRapier {
    copy.gameObject.SetActive(true);
    // The equipped sub-object and all renderers, filters and colliders are sword geometry, not
    // mist, and are removed.
-   var equipped=copy.Find("equiped"); if ((bool)equipped) Object.DestroyImmediate(equipped.gameObject);
+   var equipped=copy.Find("equiped"); if (equipped) Object.DestroyImmediate(equipped.gameObject);
    foreach (var c in copy.GetComponentsInChildren<Collider>(true)) Object.DestroyImmediate(c);
    foreach (var r in copy.GetComponentsInChildren<MeshRenderer>(true)) Object.DestroyImmediate(r);
    foreach (var f in copy.GetComponentsInChildren<MeshFilter>(true)) Object.DestroyImmediate(f);

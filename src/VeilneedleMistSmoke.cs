@@ -4,22 +4,22 @@ namespace AlternatingRapier {
  internal static class VeilneedleMistSmoke {
   internal static void Check(GameObject prefab,StringBuilder report) {
    var native=PrefabManager.Cache.GetPrefab<GameObject>("SwordMistwalker").transform.Find("attach");
-   var nativeGuard=native.GetComponentInChildren<Demister>(true);
-   var nativeFieldSource=nativeGuard.GetComponent<ParticleSystemForceField>();
-   var root=prefab.transform.Find("attach/RapierMesh");var mist=root.Find("VeilneedleMist");
+   var nativeDemister=native.GetComponentInChildren<Demister>(true);
+   var nativeField=nativeDemister.GetComponent<ParticleSystemForceField>();
+   var root=prefab.transform.Find("attach/RapierMesh");var mist=root.Find(VeilneedleMist.EffectName);
    Require(mist,"Missing mist hierarchy");
-   var guards=mist.GetComponentsInChildren<Demister>(true);Require(guards.Length==1,"Expected exactly one Demister");
-   var guard=guards[0];var field=guard.GetComponent<ParticleSystemForceField>();
+   var demisters=mist.GetComponentsInChildren<Demister>(true);Require(demisters.Length==1,"Expected exactly one Demister");
+   var demister=demisters[0];var field=demister.GetComponent<ParticleSystemForceField>();
    Require(field && field.enabled,"Missing active fog force field");
    // Fog clearing must match the native sword, so shape, ranges and disable delay are compared
    // with the source Demister field.
-   Require(field.shape==nativeFieldSource.shape && field.startRange==nativeFieldSource.startRange
-    && field.endRange==nativeFieldSource.endRange,"Fog field shape or range differs from native Mistwalker");
-   Require(guard.m_disableForcefieldDelay==nativeGuard.m_disableForcefieldDelay,"Fog field lifetime differs");
+   Require(field.shape==nativeField.shape && field.startRange==nativeField.startRange
+    && field.endRange==nativeField.endRange,"Fog field shape or range differs from native Mistwalker");
+   Require(demister.m_disableForcefieldDelay==nativeDemister.m_disableForcefieldDelay,"Fog field lifetime differs");
    // Any inherited scale would grow or shrink the clearing radius.
    Require(field.transform.lossyScale==Vector3.one,"Fog field radius was scaled");
    // Inactive prefab references never execute OnEnable.
-   Require(!Demister.GetDemisters().Contains(guard),
+   Require(!Demister.GetDemisters().Contains(demister),
     "Inactive item prefab registered as a live fog clearer");
    Require(mist.GetComponentsInChildren<MeshRenderer>(true).Length==0
     && mist.GetComponentsInChildren<Collider>(true).Length==0,
@@ -42,7 +42,7 @@ namespace AlternatingRapier {
     // An active clone stands in for the equipped visual, so OnEnable and OnDisable register and
     // unregister the Demister.
     clone=UnityEngine.Object.Instantiate(root.gameObject);clone.transform.localScale=Vector3.one;clone.SetActive(true);
-    var liveGuard=clone.GetComponentInChildren<Demister>(true);Require(Demister.GetDemisters().Contains(liveGuard),
+    var liveDemister=clone.GetComponentInChildren<Demister>(true);Require(Demister.GetDemisters().Contains(liveDemister),
      "Equipped visual did not register fog clearing");
     int verified=0;
     foreach (var p in clone.GetComponentsInChildren<ParticleSystem>(true)) {
@@ -50,10 +50,10 @@ namespace AlternatingRapier {
      p.Simulate(2,true,true,true);Require(p.particleCount>0,"Mist layer did not emit");verified+=p.particleCount;
     }
     clone.SetActive(false);
-    Require(!Demister.GetDemisters().Contains(liveGuard),
+    Require(!Demister.GetDemisters().Contains(liveDemister),
      "Unequipped visual left fog clearing active");
     clone.SetActive(true);
-    Require(Demister.GetDemisters().Contains(liveGuard),
+    Require(Demister.GetDemisters().Contains(liveDemister),
      "Re-equipped visual failed to restore clearing");
     clone.SetActive(false);
     report.AppendLine("PASS Veilneedle mist: two native layers; "+verified+" live particles; custom blade emission mesh");

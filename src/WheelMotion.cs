@@ -26,15 +26,15 @@ namespace AlternatingRapier {
   internal static WheelPose Second(float phase,float hit,float shoulderY,MotionVector from,MotionVector extended){
    // Hit is clamped to 0.12..0.75 so p=phase/hit stays finite; p splits into draw-back (0..0.34),
    // swing (0.34..0.68), hold (0.68..0.74) and extension.
-   hit=Math.Max(0.12f,Math.Min(0.75f,hit));float p=phase/hit;MotionVector back=V(-0.06f,shoulderY-0.30f,0.32f),front=V(0.06f,shoulderY-0.04f,0.34f),hand,aim,round;
-   if(p<0.34f){float t=Smooth(p/0.34f);hand=Curve(from,V(from.X,shoulderY-0.12f,Math.Max(from.Z,0.5f)),V(0.02f,shoulderY-0.30f,0.40f),back,t);float theta=t*(float)Math.PI*0.5f;aim=V(0f,-(float)Math.Sin(theta),(float)Math.Cos(theta));round=V(0f,-(float)Math.Cos(theta),-(float)Math.Sin(theta));}
-   else if(p<0.68f){float t=Smooth((p-0.34f)/0.34f);hand=Curve(back,V(-0.09f,shoulderY-0.24f,0.40f),V(0.02f,shoulderY-0.04f,0.40f),front,t);float angle=-(float)Math.PI*0.5f+((float)Math.PI*0.72f)*t;aim=V(0f,(float)Math.Sin(angle),(float)Math.Cos(angle));round=V(t,-(1f-t)*(float)Math.Cos(angle),(1f-t)*(float)Math.Sin(angle));}
-   else if(p<0.74f){hand=front;float angle=(float)Math.PI*0.22f;aim=V(0f,(float)Math.Sin(angle),(float)Math.Cos(angle));round=V(1f,0f,0f);}
-   else {float t=Smooth((p-0.74f)/0.26f);hand=MotionVector.Lerp(front,extended,t);float angle=(1f-t)*(float)Math.PI*0.22f;aim=V(0f,(float)Math.Sin(angle),(float)Math.Cos(angle));round=V(1f-t,t*(float)Math.Cos(angle),-t*(float)Math.Sin(angle));}
+   hit=Math.Max(0.12f,Math.Min(0.75f,hit));float p=phase/hit;MotionVector back=V(-0.06f,shoulderY-0.30f,0.32f),front=V(0.06f,shoulderY-0.04f,0.34f),hand,aim,palm;
+   if(p<0.34f){float t=Smooth(p/0.34f);hand=Curve(from,V(from.X,shoulderY-0.12f,Math.Max(from.Z,0.5f)),V(0.02f,shoulderY-0.30f,0.40f),back,t);float theta=t*(float)Math.PI*0.5f;aim=V(0f,-(float)Math.Sin(theta),(float)Math.Cos(theta));palm=V(0f,-(float)Math.Cos(theta),-(float)Math.Sin(theta));}
+   else if(p<0.68f){float t=Smooth((p-0.34f)/0.34f);hand=Curve(back,V(-0.09f,shoulderY-0.24f,0.40f),V(0.02f,shoulderY-0.04f,0.40f),front,t);float angle=-(float)Math.PI*0.5f+((float)Math.PI*0.72f)*t;aim=V(0f,(float)Math.Sin(angle),(float)Math.Cos(angle));palm=V(t,-(1f-t)*(float)Math.Cos(angle),(1f-t)*(float)Math.Sin(angle));}
+   else if(p<0.74f){hand=front;float angle=(float)Math.PI*0.22f;aim=V(0f,(float)Math.Sin(angle),(float)Math.Cos(angle));palm=V(1f,0f,0f);}
+   else {float t=Smooth((p-0.74f)/0.26f);hand=MotionVector.Lerp(front,extended,t);float angle=(1f-t)*(float)Math.PI*0.22f;aim=V(0f,(float)Math.Sin(angle),(float)Math.Cos(angle));palm=V(1f-t,t*(float)Math.Cos(angle),-t*(float)Math.Sin(angle));}
    // After the hit the hand blends from the forward pose to the extension by HoldExtension,
    // overriding the phase curve.
    if(phase>hit)hand=MotionVector.Lerp(V(0.31f,shoulderY-0.24f,0.15f),extended,HoldExtension(phase,hit));
-   return new WheelPose{Hand=hand,Aim=aim,Palm=round,OrientationBlend=Smooth(p/0.18f)};
+   return new WheelPose{Hand=hand,Aim=aim,Palm=palm,OrientationBlend=Smooth(p/0.18f)};
   }
   internal static WheelPose Third(float phase,float hit,float shoulderY,MotionVector from){
    // One full wheel turn finishes at the hit; for example phase = hit/2 gives angle pi.
@@ -45,8 +45,8 @@ namespace AlternatingRapier {
    // Forward travel starts 0.035 after the hit and ends at the earlier of 0.97 or hit+0.35.
    float forwardStart=hit+0.035f,forwardEnd=Math.Min(0.97f,hit+0.35f);float travel=Smooth((phase-forwardStart)/(forwardEnd-forwardStart));
    hand=MotionVector.Lerp(hand,forward,travel);
-   MotionVector round=V(recovery,(1f-recovery)*(float)Math.Cos(angle),(1f-recovery)*(float)Math.Sin(angle));
-   return new WheelPose{Hand=hand,Aim=aim,Palm=round,OrientationBlend=recovery,WheelAngle=angle};
+   MotionVector palm=V(recovery,(1f-recovery)*(float)Math.Cos(angle),(1f-recovery)*(float)Math.Sin(angle));
+   return new WheelPose{Hand=hand,Aim=aim,Palm=palm,OrientationBlend=recovery,WheelAngle=angle};
   }
  }
  internal struct WheelPose { internal MotionVector Hand,Aim,Palm; internal float OrientationBlend,WheelAngle; }
