@@ -15,7 +15,7 @@ internal static class HeavyAttackSmoke
     internal static void Check(StringBuilder report)
     {
         Require(Plugin.HeavySpeed.Value == 2f && Plugin.HeavyNormalSpeed.Value == 1.2f &&
-            Plugin.HeavyParryWindow.Value == 4f &&
+            Plugin.HeavyParryWindow.Value == RiposteWindow.DefaultDuration &&
             Plugin.HeavyDistance.Value == 2.5f && Plugin.HeavyDuration.Value == .25f,
             "Heavy-attack settings differ from 1.2x normal / 2x parry / 4s window / 2.5m / 0.25s");
         Require(RapierParryPatch.HookInstalled,

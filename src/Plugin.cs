@@ -50,7 +50,7 @@ namespace AlternatingRapier
             HeavyNormalSpeed = Config.Bind("Heavy Attack", "NormalAnimationSpeed", 1.2f,
                 new ConfigDescription("Heavy-attack speed without a recent successful parry. " +
                 "1.2 is 20 percent faster than the native animation. The lunge still applies.", new AcceptableValueRange<float>(1f,3f)));
-            HeavyParryWindow = Config.Bind("Heavy Attack", "ParryWindow", 4.0f,
+            HeavyParryWindow = Config.Bind("Heavy Attack", "ParryWindow", RiposteWindow.DefaultDuration,
                 new ConfigDescription("Seconds after a successful parry to begin one fast heavy attack. " +
                 "Ordinary or failed blocks do not grant it. Unequipping the weapon, death, or stagger clears it. 0 disables the bonus.", new AcceptableValueRange<float>(0f,5f)));
             var migrated = Config.Bind("Compatibility", "ParryWindow103Migrated", false,
